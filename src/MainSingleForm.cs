@@ -120,14 +120,14 @@ namespace StartupLogoTool
             appendItem.nDeviceIndex = int.Parse(xmlAppend.GetAttribute("DeviceIndex"));
             appendItem.sSize = xmlAppend.GetAttribute("Size");
             appendItem.bIsCustom = Convert.ToBoolean(xmlAppend.GetAttribute("IsCustom"));
-            appendItem.image = new LogoImageItem();
-            // Non-custom items keep an empty image item with a null MD5, which saveImageItem later
-            // looks up in the cache.
+            // Non-custom items, and custom ones with no Image child, keep a null image, which
+            // saveAppendLogo writes back without an Image child.
             if (appendItem.bIsCustom)
             {
                 XmlNode nodeImage = appendNode.FirstChild;
                 if (nodeImage != null)
                 {
+                    appendItem.image = new LogoImageItem();
                     if (loadImageItem(nodeImage, ref appendItem.image) < 0)
                         return -1;
                 }
@@ -155,11 +155,10 @@ namespace StartupLogoTool
                     return -1;
                 PictureBox pb = new PictureBox();
                 pb.SizeMode = PictureBoxSizeMode.Zoom;
-                // The key has no extension, so this branch is never taken for files saved by
-                // saveImage; every image goes through pb.Load unless a key itself ends in ".ppm".
-                if (@".ppm" == Path.GetExtension(sImagePath))
+                // The key has no extension, so the picture's type comes from its Extension.
+                if (@".ppm" == imageItem.sExtension)
                 {
-                    Bitmap image = new Bitmap(0, 0);
+                    Bitmap image = null;
                     if (PictureProcessingForm.loadPpmFile(sImagePath, ref image) < 0)
                         return -2;
                     pb.Image = image;
@@ -271,6 +270,7 @@ namespace StartupLogoTool
             m_sBaseAddr = sBaseAddr;
             string sLogoConfig = sBaseAddr + @"/LogoConfig.xml";
             string sImageDir = sBaseAddr + getImageDir();
+            Directory.CreateDirectory(sImageDir);
 
             XmlDocument xml = new XmlDocument();
             XmlDeclaration xmldecl = xml.CreateXmlDeclaration("1.0", "utf-8", null);
