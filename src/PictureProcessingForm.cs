@@ -70,10 +70,11 @@ namespace StartupLogoCore
                 else
                     nPos++;
             }
-            long nValue = -1;
+            int nStart = nPos;
+            long nValue = 0;
             while (nPos < data.Length && data[nPos] >= '0' && data[nPos] <= '9' && nValue <= int.MaxValue)
-                nValue = Math.Max(nValue, 0) * 10 + data[nPos++] - '0';
-            return nValue > int.MaxValue ? -1 : (int)nValue;
+                nValue = nValue * 10 + data[nPos++] - '0';
+            return nPos == nStart || nValue > int.MaxValue ? -1 : (int)nValue;
         }
 
         /// <summary>
