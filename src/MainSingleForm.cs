@@ -277,12 +277,10 @@ namespace StartupLogoTool
             xml.AppendChild(xmldecl);
             XmlElement root = xml.CreateElement("", "LogoProject", "");
             xml.AppendChild(root);
-            // Selects the element just appended; the same node as root.
-            XmlNode nodeRoot = xml.SelectSingleNode("LogoProject");
 
-            if (saveMainLogo(xml, nodeRoot) < 0)
+            if (saveMainLogo(xml, root) < 0)
                 return -2;
-            if (saveAppendLogo(xml, nodeRoot) < 0)
+            if (saveAppendLogo(xml, root) < 0)
                 return -3;
             // The config is written only after every image has been saved, so a failed save leaves
             // any earlier config file in place.
